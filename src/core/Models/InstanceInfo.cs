@@ -1,0 +1,3 @@
+namespace SqlClusterMonitor.Core;
+
+public sealed record InstanceInfo(string Name, string Host, string InstanceName, SqlEndpoint Endpoint);

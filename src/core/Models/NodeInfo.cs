@@ -1,0 +1,3 @@
+namespace SqlClusterMonitor.Core;
+
+public sealed record NodeInfo(string Name, string Address);
