@@ -107,7 +107,7 @@ public static class FirewallChecks
             bool mismatch = profiles.Select(s => s.domain).Distinct().Count() > 1;
             string? note = mismatch ? "Enabled on some nodes only – rules tested on one node prove nothing for the other." : allOff ? "Disabled – acceptable only with a documented network firewall." : null;
             var missing = f.Nodes.Keys.Except(profiles.Select(s => s.node)).ToList();
-            b.Add("FW-01", "Windows Firewall state", mismatch ? Light.Red : allOn ? Light.Green : Light.Amber,
+            b.Add("FW-01", "Windows Firewall state", mismatch ? Light.Red : allOn ? Light.Green : Light.Yellow,
                 t.ClusterName ?? "nodes",
                 Fmt.Join(profiles.Select(s => $"{s.node}: domain {Onoff(s.domain)}, private {Onoff(s.priv)}, public {Onoff(s.pub)}")),
                 "enabled for all profiles on all nodes",

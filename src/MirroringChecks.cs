@@ -7,7 +7,7 @@ public static class MirroringChecks
 {
     public static List<CheckResult> Run(Facts f)
     {
-        var r = new global::SqlClusterMonitor.Core.Results("mirroring");
+        var r = new Results("mirroring");
         Topology t = f.Topo;
         var eps = new List<(InstanceFacts i, Row e)>();
 
@@ -34,7 +34,7 @@ public static class MirroringChecks
                 null, "2.1", null, "ABC");
 
             // endpoint URL port must match the endpoint port
-            foreach (Row ag in f.All("replicas").SelectMany(x => x.r).Where(x =>
+            foreach (Row ag in f.All("replicas").SelectMany(x => x.Rows).Where(x =>
                          string.Equals(x.Str("replica_server_name"), i.Name, StringComparison.OrdinalIgnoreCase))
                          .GroupBy(x => x.Str("endpoint_url")).Select(g => g.First()))
             {

@@ -173,7 +173,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
                 at = _healthAt,
                 state = Lights.Worst(_health),
                 checks = _health.ToList(),
-                summary = Lights.Summary(_health, "health"),
+                summary = Lights.Summary(_health, ["health"]),
                 incidents = Incidents.OrderByDescending(i => i.Time).Take(200).ToList(),
                 topology = Topology.Current?.View()
             };
@@ -805,7 +805,7 @@ WHERE drs.is_primary_replica = 0", null, null, 30);
     {
         var t = await Topology.Get();
         var queries = MiscQueryNames.ToDictionary(k => k, k => SqlQueries.Config[k]);
-        var facts = new Checks.Facts { Topo = t, Targets = AppConfig.Current.Targets };
+        var facts = new Facts { Topo = t, Targets = AppConfig.Current.Targets };
         foreach (var i in await Task.WhenAll(t.Instances.Select(i => Collector.CollectInstance(i, queries))))
         {
             facts.Sql[i.Name] = i;

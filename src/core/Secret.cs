@@ -37,6 +37,9 @@ public static class Secret
         return Encoding.UTF8.GetString(ProtectedData.Unprotect(b, Entropy, DataProtectionScope.CurrentUser));
     }
 
+    /// <summary>Records an item that could not be decrypted.</summary>
+    public static void Problem(string name, string reason) { lock (Gate) ProblemList[name] = reason; }
+
     /// <summary>Back to normal after the next save (read errors are only reported once).</summary>
     public static void Clear(string name) { lock (Gate) ProblemList.Remove(name); }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SqlClusterMonitor.Core.Model;
 
 namespace SqlClusterMonitor.Core.Checks;
 
@@ -235,7 +234,7 @@ public static class AgChecks
             var keys = new[] { "max server memory (MB)", "min server memory (MB)", "max degree of parallelism",
                                "cost threshold for parallelism", "optimize for ad hoc workloads", "backup compression default",
                                "backup checksum default", "max worker threads", "remote admin connections" };
-            var diff = keys.Select(k => (k, vals: conf.Select(c => (c.i.Name, v: c.rows.FirstOrDefault(x => x.Str("name") == k)?.Str("value_in_use"))).ToList()))
+            var diff = keys.Select(k => (k, vals: conf.Select(c => (c.Instance.Name, v: c.Rows.FirstOrDefault(x => x.Str("name") == k)?.Str("value_in_use"))).ToList()))
                            .Where(x => x.vals.Select(v => v.v).Distinct().Count() > 1).ToList();
             r.Add("AG-25", "Instance settings identical on all replicas", diff.Count == 0 ? Light.Green : Light.Yellow, topo.Ags.First().Name,
                 diff.Count == 0 ? $"{keys.Length} settings compared" : Fmt.Join(diff.Select(d => d.k + ": " + Fmt.Join(d.vals.Select(v => v.Name + "=" + v.v )))),
@@ -248,7 +247,7 @@ public static class AgChecks
 
     internal static void Compare(Results r, Facts f, string id, string title, string query, Func<Row, string?> key, string why)
     {
-        var sets = f.All(query).Select(x => (name: x.i.Name, names: x.rows.Select(key).Where(n => n != null).Select(n => n!).ToHashSet(StringComparer.OrdinalIgnoreCase))).ToList();
+        var sets = f.All(query).Select(x => (name: x.Instance.Name, names: x.Rows.Select(key).Where(n => n != null).Select(n => n!).ToHashSet(StringComparer.OrdinalIgnoreCase))).ToList();
         if (sets.Count < 2)
         {
             if (sets.Count == 1 && f.Topo.Instances.Count == 1) return; // nothing to compare on a stand-alone

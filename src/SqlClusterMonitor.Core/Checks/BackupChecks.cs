@@ -33,7 +33,7 @@ public static class BackupChecks
             {
                 var yes = pb.Where(x => x.Item2.Any(r => r.Str("name") == db && r.Num("is_preferred") == 1)).Select(x => x.Item1.Name).ToList();
                 R.Add("BKP-02", "Exactly one preferred backup replica",
-                    yes.Count == 1 ? Light.Green : yes.Count == 0 && !f.Sql.Values.All(i => i.Connected) ? Light.Gray : yes.Count == 0 ? Light.Red : Light.Yellow, db ?? "", yes.Count == 0 ? "none" : Fmt.Join(yes), "one replica",
+                    yes.Count == 1 ? Light.Green : yes.Count == 0 && !f.Sql.Values.All(i => i.Connected) ? Light.Grey : yes.Count == 0 ? Light.Red : Light.Yellow, db ?? "", yes.Count == 0 ? "none" : Fmt.Join(yes), "one replica",
                     yes.Count > 1 ? "Replicas see different states (split view) or the preference is PRIMARY on several." : yes.Count == 0 && !f.Sql.Values.All(i => i.Connected) ? "Not all replicas readable." : null, "2.1", null, "BC", false);
             }
         }

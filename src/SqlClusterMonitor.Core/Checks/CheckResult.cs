@@ -83,9 +83,7 @@ public static class ConfigCheck
         => checks.Select(c =>
         {
             if (c.Phases.Contains(phase)) return c;
-            var grey = c with { State = Light.Grey };
-            grey.Detail = $"Phase {(c.Phases.Contains('B') ? "B (post-installation)" : "C (re-check)")} check – not scored in phase {phase}." + (c.State != Light.Grey ? $" Current result: {c.State.ToString().ToLowerInvariant()}." : "");
-            return grey;
+            return c with { State = Light.Grey, Detail = $"Phase {(c.Phases.Contains('B') ? "B (post-installation)" : "C (re-check)")} check – not scored in phase {phase}." + (c.State != Light.Grey ? $" Current result: {c.State.ToString().ToLowerInvariant()}." : "") };
         }).ToList();
 
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json.Nodes;
-using SqlClusterMonitor.Core.Collectors;
 
 namespace SqlClusterMonitor.Core.Checks;
 

@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 
 namespace SqlClusterMonitor.Core;
 
-public record DnsRecord(string Name, string Type, string Data, int Ttl);
 
 public record DnsAnswer(
     string Server, string Name, string Type, string RCode,

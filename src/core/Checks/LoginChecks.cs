@@ -49,7 +49,7 @@ public static class LoginChecks
                 var missing = refLogins.Where(l => !byName.ContainsKey(l.Str("name") ?? "")).ToList();
                 var agMissing = missing.Where(l => agUsers.Any(u => u.Str("sid") == l.Str("sid"))).ToList();
                 r.Add("LOG-01", "Logins exist on every replica",
-                    agMissing.Count > 0 ? Light.Red : missing.Count > 0 ? Light.Amber : Light.Green, inst.Name,
+                    agMissing.Count > 0 ? Light.Red : missing.Count > 0 ? Light.Yellow : Light.Green, inst.Name,
                     missing.Count == 0 ? $"{refLogins.Count} login(s) compared with {reference.Name}" : "missing: " + Fmt.Join(missing.Take(15).Select(l => l.Str("name"))) + (missing.Count > 15 ? $" (+{missing.Count - 15})" : ""),
                     "all logins of " + reference.Name,
                     agMissing.Count > 0 ? "Used by AG databases: " + Fmt.Join(agMissing.Select(l => l.Str("name"))) + " – these users cannot log in after a failover (18456 state 5)." : null,
@@ -122,7 +122,7 @@ public static class LoginChecks
                 var orphans = agUsers.Where(u => !sids.Contains(u.Str("sid"))).ToList();
                 var windowsOrphans = orphans.Where(u => u.Str("type") == "S").ToList();
                 r.Add("LOG-08", "No orphaned users in AG databases",
-                    windowsOrphans.Count > 0 ? Light.Red : orphans.Count > 0 ? Light.Amber : Light.Green, inst.Name,
+                    windowsOrphans.Count > 0 ? Light.Red : orphans.Count > 0 ? Light.Yellow : Light.Green, inst.Name,
                     orphans.Count == 0 ? $"{agUsers.Count} user(s) mapped" : Fmt.Join(orphans.Take(15).Select(u => u.Str("database_name") + "." + u.Str("user_name"))),
                     "a login for every user",
                     orphans.Count > windowsOrphans.Count ? "Windows users without a login may get access through a Windows group login." : null,
@@ -162,7 +162,7 @@ public static class LoginChecks
                 var sa = logins.FirstOrDefault(l => l.Num("principal_id") == 1);
                 if (sa != null)
                     r.Add("LOG-10", "sa login disabled",
-                        sa.Bool("is_disabled") == true ? Light.Green : Light.Amber, inst.Name,
+                        sa.Bool("is_disabled") == true ? Light.Green : Light.Yellow, inst.Name,
                         sa.Str("name") + ": " + (sa.Bool("is_disabled") == true ? "disabled" : "enabled"), "disabled (and renamed)",
                         null, "2.3", sa.Bool("is_disabled") == true ? null : $"ALTER LOGIN [{sa.Str("name")}] DISABLE;", "ABC");
 
@@ -178,7 +178,7 @@ public static class LoginChecks
 
                 var nopolicy = logins.Where(l => l.Str("type") == "S" && l.Bool("is_policy_checked") == false && (l.Num("principal_id") != 1 || l.Bool("is_disabled") != true) && !(l.Str("name") ?? "").StartsWith("##")).ToList();
                 r.Add("LOG-12", "Password policy enforced for SQL logins",
-                    nopolicy.Count == 0 ? Light.Green : Light.Amber, inst.Name,
+                    nopolicy.Count == 0 ? Light.Green : Light.Yellow, inst.Name,
                     nopolicy.Count == 0 ? "enforced" : "CHECK_POLICY = OFF: " + Fmt.Join(nopolicy.Select(l => l.Str("name"))),
                     "CHECK_POLICY = ON", null, "2.3", scope: "ABC");
 
@@ -193,14 +193,14 @@ public static class LoginChecks
                                          .Where(m => !m.StartsWith("NT SERVICE\\", StringComparison.OrdinalIgnoreCase) && m != @"NT AUTHORITY\SYSTEM" && m != sa?.Str("name")).ToList();
                     bool all = sysadmins.Any(a => a.Equals(@"BUILTIN\Administrators", StringComparison.OrdinalIgnoreCase));
                     r.Add("LOG-14", "Members of sysadmin",
-                        all || sysadmins.Count > 10 ? Light.Red : sysadmins.Count > 5 ? Light.Amber : Light.Green, inst.Name,
+                        all || sysadmins.Count > 10 ? Light.Red : sysadmins.Count > 5 ? Light.Yellow : Light.Green, inst.Name,
                         $"{sysadmins.Count}: {Fmt.Join(sysadmins.Take(12))}", "≤ 5 named accounts / groups, no BUILTIN\\Administrators", null, "2.3", scope: "ABC");
                 }
 
                 var orphan = inst.Rows("invalid_windows_logins");
                 if (orphan != null)
                     r.Add("LOG-15", "Windows logins exist in AD",
-                        orphan.Count == 0 ? Light.Green : Light.Amber, inst.Name,
+                        orphan.Count == 0 ? Light.Green : Light.Yellow, inst.Name,
                         orphan.Count == 0 ? "all valid" : Fmt.Join(orphan.Select(x => (x.Str("NT Login") ?? x.Values.FirstOrDefault()?.ToString()))), "none orphaned",
                         orphan.Count > 0 ? "Logins of deleted AD accounts / groups – clean-up candidates." : null, "2.3", scope: "ABC");
 
@@ -208,7 +208,7 @@ public static class LoginChecks
                 var auditLvl = inst.One("audit_level")?.Num("audit_level");
                 if (inst.One("audit_level") != null)
                     r.Add("LOG-16", "Login auditing of failed logins",
-                        auditLvl is 2 or 3 ? Light.Green : Light.Amber, inst.Name,
+                        auditLvl is 2 or 3 ? Light.Green : Light.Yellow, inst.Name,
                         auditLvl switch { 0 => "none", 1 => "successful only", 2 => "failed", 3 => "all", _ => "unknown" },
                         "failed logins (2) or all (3)", null, "2.3", scope: "ABC", missing: true);
 
@@ -231,7 +231,7 @@ public static class LoginChecks
                                          .Where(u => u.Length > 0).GroupBy(u => u).OrderByDescending(g => g.Count()).Take(5)
                                          .Select(g => $"{g.Key} ({g.Count()})");
                     r.Add("LOG-18", "Failed logins (last 24 h)",
-                          lastHour > 100 || sa2 > 20 ? Light.Red : lastHour < 10 && last24.Count <= 100 ? Light.Green : Light.Amber,
+                          lastHour > 100 || sa2 > 20 ? Light.Red : lastHour < 10 && last24.Count <= 100 ? Light.Green : Light.Yellow,
                           inst.Name,
                           $"{last24.Count} in 24 h, {lastHour} in the last hour", "< 10 per hour",
                           last24.Count > 0 ? "Top: " + Fmt.Join(topUsers) : null, "2.4", scope: "ABC", missing: last24.Count < 100);
@@ -250,7 +250,7 @@ public static class LoginChecks
         var setB = b.Where(filter).Select(key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var missing = setA.Except(setB).OrderBy(x => x).ToList();
         var extra = setB.Except(setA).OrderBy(x => x).ToList();
-        r.Add(id, title, missing.Count + extra.Count == 0 ? Light.Green : Light.Amber, other.Name,
+        r.Add(id, title, missing.Count + extra.Count == 0 ? Light.Green : Light.Yellow, other.Name,
             missing.Count + extra.Count == 0 ? $"{setA.Count} entr{(setA.Count == 1 ? "y" : "ies")}, identical"
                                              : Fmt.Join(missing.Take(8).Select(x => "missing: " + x).Concat(extra.Take(8).Select(x => "extra: " + x))),
             "identical to " + reference.Name, null, "2.1", scope: "BC");

@@ -18,8 +18,12 @@ sealed class Results
     public void Add(
         string id, string title, Light state, string target,
         string? value = null, string? expected = null, string? detail = null, string section = "2",
-        string? fix = null, string phases = "ABC", bool info = false)
+        string? fix = null, string phases = "ABC", bool info = false,
+        string? clause = null, string? reason = null, string? scope = null, string? ac = null, bool bp = false,
+        bool notScored = false, bool acceptable = false, bool missing = false, string? evidence = null)
     {
+        section = clause ?? section; detail = reason ?? detail; phases = scope ?? ac ?? phases;
+        info = info || bp || notScored || acceptable || missing;
         List.Add(new CheckResult
         {
             Id = id,

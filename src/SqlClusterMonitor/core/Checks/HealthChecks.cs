@@ -69,7 +69,7 @@ DROP TABLE #d;
             if (p == null && !sql.Values.Any(i => i.Connected))
             {
                 res.Grey("H-02", "Primary replica", ag.Name,
-                    "No SQL Server instance readable – the AG state is unknown.", "2.2", "sql:sys.availability_replicas");
+                    "No SQL Server instance readable – the AG state is unknown.", "2.2");
                 continue;
             }
 
@@ -191,7 +191,7 @@ DROP TABLE #d;
             {
                 var st = cfg.Str("state_desc") ?? "";
                 if (cfg.Str("component_name") != "events")
-                    res.Add("H-09", "Internal diagnostics", st == "clean" ? Light.Green : st == "warning" ? Light.Yellow : st == "error" ? Light.Red : Light.Orange,
+                    res.Add("H-09", "Internal diagnostics", st == "clean" ? Light.Green : st == "warning" ? Light.Yellow : st == "error" ? Light.Red : Light.Yellow,
                         i.Name + ": " + cfg.Str("component_name"), st, "clean",
                         clause: "2.5", evidence: "sql:sys.sp_server_diagnostics");
             }
@@ -200,9 +200,9 @@ DROP TABLE #d;
         // cluster
         var pri = t.Ags.Select(a => a.Name).Select(Primary).FirstOrDefault(x => x != null)
                   ?? sql.Values.FirstOrDefault(x => x.Connected && x.Rows("cluster")?.Count > 0);
-        if (pri?.One("cluster") is { } c)
+        if (pri?.One("cluster") is { } cq)
         {
-            var q = c.Str("quorum_state_desc");
+            var q = cq.Str("quorum_state_desc");
             res.Add("H-10", "Quorum", q == "NORMAL_QUORUM" ? Light.Green : Light.Red,
                 t.ClusterName ?? "cluster", q, "NORMAL_QUORUM", clause: "2.1", evidence: "sql:sys.dm_hadr_cluster");
         }
