@@ -16,6 +16,7 @@ public static class Live
     private static readonly object Gate = new();
     private static CancellationTokenSource? _cts;
     private static List<CheckResult> _health = new();
+    private static List<CheckResult> _measured = new();   // the last sample as measured, before Confirm
     private static DateTime? _healthAt;
     private static List<CheckResult> _misc = new();
     private static DateTime? _miscAt;
@@ -108,6 +109,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
         lock (Gate)
         {
             _health = new List<CheckResult>();
+            _measured = new List<CheckResult>();
             _healthAt = null;
             _misc = new List<CheckResult>();
             _miscAt = null;
@@ -327,6 +329,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
                 try
                 {
                     NodeSampler.Ensure(topo);
+                    Mark("nodes", null);
                 }
                 catch (Exception ex)
                 {
@@ -394,7 +397,8 @@ DROP TABLE #d;", null, null, 30);
                 List<CheckResult> previous;
                 lock (Gate)
                 {
-                    previous = _health;
+                    previous = _measured;
+                    _measured = fresh;
                 }
 
                 // Red must be confirmed by the next sample (a single dropped query must not page anyone);

@@ -37,11 +37,11 @@ public static class Report
         sb.AppendLine($"| Result | {Icon(run.Overall)} **{run.Overall.ToString().ToLowerInvariant()}** |");
         sb.AppendLine($"| Date | {run.StartedAt.ToLocalTime():yyyy-MM-dd HH:mm} (duration {(run.FinishedAt - run.StartedAt).TotalSeconds:0} s) |");
         sb.AppendLine($"| Phase | {PhaseNames.GetValueOrDefault(run.Phase, run.Phase)} |");
-        sb.AppendLine($"| Entry point | `{Str("entry")}` ({Str("entryServerName")}) |");
+        sb.AppendLine($"| Entry point | `{Str("entry")}` ({Str("serverName")}) |");
         sb.AppendLine($"| Cluster / domain | {Str("clusterName")} / {Str("domain")} |");
         if (topo.ValueKind == JsonValueKind.Object)
         {
-            if (topo.TryGetProperty("ags", out var ags))
+            if (topo.TryGetProperty("availabilityGroups", out var ags))
                 sb.AppendLine($"| Availability groups | {Cell(string.Join(", ", ags.EnumerateArray().Select(a => $"{a.GetProperty("name")} (primary {a.GetProperty("primary")})")))} |");
             if (topo.TryGetProperty("instances", out var ins))
                 sb.AppendLine($"| Instances | {Cell(string.Join(", ", ins.EnumerateArray().Select(i => i.GetProperty("name").ToString())))} |");

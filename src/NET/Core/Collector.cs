@@ -86,7 +86,7 @@ public static class Collector
         {
             var full = args.Concat(new[] { "-Sections", sections }).ToList();
             var (code, output, fail, timedOut) = await PowerShell.Run("collect-node.ps1", full, AppConfig.Current.Windows.Env(), TimeSpan.FromMinutes(5));
-            return MergeNodeOutput(n.Name, output, timedOut ? "timeout" : (fail.Trim() is { Length: > 0 } e ? e : $"exit code {code}"));
+            return MergeNodeOutput(n.Name, output, timedOut ? "timeout" : (fail.Trim() is { Length: > 0 } e ? e : $"exit code {code}"), sections);
         }
 
         // Port enumeration alone runs tens of seconds, so the light group is split off to return
@@ -107,14 +107,15 @@ public static class Collector
         }
         foreach (var k in doc["errors"]!.AsObject().Select(x => x.Key).ToList())
             if (k != "connect" && doc[k] is not null) doc["errors"]!.AsObject().Remove(k);
+        if (outs.Any(o => JsonX.B(o, "ok") == true)) doc["errors"]!.AsObject().Remove("connect");
         return doc;
     }
 
     /// <summary>Merges the JSON Lines stream from the node agent into one document, honouring each
-    /// section's own error. <paramref name="failure"/> fills in sections the stream never reported
+    /// section's own error. <paramref name="failure"/> fills in the requested sections the stream never reported
     /// (the agent could not even run). <c>ok</c> is true when at least one section was collected
     /// successfully — i.e. there is data worth rendering.</summary>
-    internal static JsonNode MergeNodeOutput(string node, string output, string failure)
+    internal static JsonNode MergeNodeOutput(string node, string output, string failure, string sections)
     {
         static JsonNode? TryParse(string l) { try { return JsonNode.Parse(l); } catch { return null; } }
 
@@ -134,7 +135,7 @@ public static class Collector
         }
 
         var any = doc.Count > 3;
-        foreach (var s in new[] { "os", "services", "cluster", "firewall", "network", "power", "registry", "time" })
+        foreach (var s in sections.Split(','))
             if (doc[s] is null && doc["errors"]![s] is null) doc["errors"]!.AsObject()[s] = failure;
         if (!any) doc["errors"]!.AsObject()["connect"] = failure;
         doc["ok"] = any;
