@@ -30,7 +30,7 @@ function Open([string]$p) {
     $o = @{ ComputerName = $ComputerName; OperationTimeoutSec = 120 }
     if ($cred) { $o.Credential = $cred }
     # root\MSCluster over DCOM needs impersonation and packet privacy
-    if ($p -eq 'Dcom') { $o.SessionOption = New-CimSessionOption -Protocol Dcom -Impersonation Impersonate -PacketPrivacy }
+    if ($p -eq 'Dcom') { $o.SessionOption = New-CimSessionOption -Impersonation Impersonate -PacketPrivacy }
     else { $o.SessionOption = New-CimSessionOption -Protocol Wsman }
     $x = New-CimSession @o
     try { $null = Get-CimInstance -CimSession $x -ClassName Win32_OperatingSystem -Property Caption } catch { Remove-CimSession $x; throw }
