@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace SqlClusterMonitor.Tests;
 
 /// <summary>The rules the jobs rest on: counter deltas, sustained states, confirmation, diffs and phases.</summary>
@@ -13,18 +11,18 @@ public class RuleTests
     [Fact]
     public void Counter_rates_need_two_batches_and_a_reset_is_unknown()
     {
-        List<Row> Batch(double tx, double waits, double waitMs) =>
+        List<Row> Batch(double tx) =>
             [R(("object_name", "SQLServer:Databases"), ("counter_name", "Transactions/sec"), ("instance_name", "_Total"), ("cntr_value", tx), ("cntr_type", 272696576))];
         List<Row> Waits(double n, double ms) => [R(("wait_type", "WRITELOG"), ("waiting_tasks_count", n), ("wait_time_ms", ms))];
         var workers = R(("active_workers", 50), ("max_workers", 200));
 
-        var first = Perf.FromCounters("rules", 0, Batch(1000, 0, 0), Waits(10, 100), workers);
+        var first = Perf.FromCounters("rules", 0, Batch(1000), Waits(10, 100), workers);
         Assert.Null(first["tps"]);
         Assert.Equal(25, first["workers_pct"]);
-        var second = Perf.FromCounters("rules", 10_000, Batch(1500, 0, 0), Waits(30, 500), workers);
+        var second = Perf.FromCounters("rules", 10_000, Batch(1500), Waits(30, 500), workers);
         Assert.Equal(50, second["tps"]);
         Assert.Equal(20, second["writelog_ms"]);
-        var reset = Perf.FromCounters("rules", 20_000, Batch(10, 0, 0), Waits(30, 500), workers);
+        var reset = Perf.FromCounters("rules", 20_000, Batch(10), Waits(30, 500), workers);
         Assert.Null(reset["tps"]);
         Assert.Equal(0, reset["writelog_ms"]);
     }
