@@ -5,7 +5,7 @@ using SqlClusterMonitor.Core;
 var app = WebApplication.CreateBuilder(args).Build();
 _ = AppConfig.Current;
 app.Lifetime.ApplicationStarted.Register(Live.Start);
-app.Lifetime.ApplicationStopping.Register(() => { Live.Stop(); ChildProcesses.KillAll(); });
+app.Lifetime.ApplicationStopping.Register(Live.Stop);   // ChildProcesses ends the helper processes at exit
 
 // Every answer is written by Json.Serialize, so dates, enums and names come out as the core intends; null is 404.
 IResult Send(object? value) => value is null ? Results.NotFound() : Results.Text(Json.Serialize(value), "application/json");

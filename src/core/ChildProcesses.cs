@@ -14,7 +14,7 @@ public static class ChildProcesses
         lock (Running) { Running.RemoveAll(x => { try { return x.HasExited; } catch { return true; } }); Running.Add(p); }
     }
 
-    public static void KillAll()
+    private static void KillAll()
     {
         lock (Running)
         {

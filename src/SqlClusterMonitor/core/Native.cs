@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 
 namespace SqlClusterMonitor.Core;
 
-
 public record DnsAnswer(
     string Server, string Name, string Type, string RCode,
     List<DnsRecord> Records, long Ms, string? Error)
