@@ -15,6 +15,7 @@ public static class Live
 {
     private static readonly object Gate = new();
     private static CancellationTokenSource? _cts;
+    private static Task[] _loops = [];
     private static List<CheckResult> _health = new();
     private static List<CheckResult> _measured = new();   // the last sample as measured, before Confirm
     private static DateTime? _healthAt;
@@ -73,9 +74,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
 
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
-            Task.Run(() => HealthLoop(ct));
-            Task.Run(() => PerfLoop(ct));
-            Task.Run(() => MiscLoop(ct));
+            _loops = [Task.Run(() => HealthLoop(ct)), Task.Run(() => PerfLoop(ct)), Task.Run(() => MiscLoop(ct))];
         }
 
         MonitorLog.Event(Severity.Info, "app", "START", Environment.MachineName, "monitor started", "entry point " + AppConfig.Current.Sql.Server);
@@ -102,6 +101,8 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
     public static void Restart()
     {
         Stop();
+        // A pass in flight must not write its old state back after the reset (a failed loop has ended too).
+        Task.WhenAll(_loops).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing).GetAwaiter().GetResult();
         Topology.Reset();
         Net.ClearCache();
         Sql.ResetPools();
@@ -531,7 +532,8 @@ DROP TABLE #d;", null, null, 30);
                 }
 
                 var ips = new List<Row>();
-                try { ips = await Sql.Query(inst.Endpoint, SqlQueries.Config["listener_ips"]); } catch { /* may be unreadable */ }
+                string? ipsError = null;   // unreadable: the DNS answer cannot be judged
+                try { ips = await Sql.Query(inst.Endpoint, SqlQueries.Config["listener_ips"]); } catch (Exception ex) { ipsError = ex.Message; }
                 foreach (var l in a.Listeners)
                 {
                     var online = ips.Where(x => x.Str("dns_name") == l.DnsName && x.Str("state_desc") == "ONLINE")
@@ -540,8 +542,8 @@ DROP TABLE #d;", null, null, 30);
                     {
                         var ans = await DnsClient.Query(server, t.Fqdn(l.DnsName));
                         var ok = ans.Addresses.Any(online.Contains);
-                        AddIncident(new Incident(DateTime.UtcNow, "monitor", "DNS after failover", l.DnsName + " @ " + server, ok ? Light.Green : Light.Red,
-                            $"+{delay} s: {(ans.Addresses.Any() ? string.Join(", ", ans.Addresses) : ans.Error ?? ans.RCode)} (online listener IP: {string.Join(", ", online)})"));
+                        AddIncident(new Incident(DateTime.UtcNow, "monitor", "DNS after failover", l.DnsName + " @ " + server, ipsError != null ? Light.Grey : ok ? Light.Green : Light.Red,
+                            $"+{delay} s: {(ans.Addresses.Any() ? string.Join(", ", ans.Addresses) : ans.Error ?? ans.RCode)} (online listener IP: {ipsError ?? string.Join(", ", online)})"));
                     }
 
                     var probe = online.FirstOrDefault() ?? l.Ips.FirstOrDefault();
@@ -581,7 +583,7 @@ DROP TABLE #d;", null, null, 30);
                         try
                         {
                             if ((await Sql.Query(i.Endpoint, SqlQueries.Config["preferred_backup"]))
-                                .Any(x => x.Num("is_preferred") == 1))
+                                .Any(x => x.Num("is_preferred") == 1 && x.Str("ag_name") == ag))
                             {
                                 preferred.Add(i.Name);
                             }

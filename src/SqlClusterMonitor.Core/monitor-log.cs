@@ -1,6 +1,7 @@
 namespace SqlClusterMonitor.Core;
 
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -278,11 +279,11 @@ public static class MonitorLog
     public static string Format(LogEntry e, string format) => format == "json"
         ? JsonSerializer.Serialize(new
         {
-            time = e.Time.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"), level = Keyword(e.Level),
+            time = e.Time.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", CultureInfo.InvariantCulture), level = Keyword(e.Level),
             cluster = e.Cluster ?? "", objective = e.Objective, id = e.Id, target = e.Target,
             title = e.Title, value = e.Value ?? "", expected = e.Expected ?? "", detail = e.Detail ?? "",
         })
-        : string.Join(" | ", e.Time.ToString("yyyy-MM-dd HH:mm:ss.fff zzz"), Keyword(e.Level).PadRight(7),
+        : string.Join(" | ", e.Time.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture), Keyword(e.Level).PadRight(7),
             Clean(e.Cluster), e.Objective, Clean(e.Id), Clean(e.Target), Clean(e.Title),
             Clean(e.Value), Clean(e.Expected), Clean(e.Detail));
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -36,7 +37,7 @@ public static class Json
 			r.GetDateTime().ToUniversalTime();
 
 		public override void Write(Utf8JsonWriter w, DateTime v, JsonSerializerOptions o) =>
-			w.WriteStringValue((v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : DateTime.SpecifyKind(v, DateTimeKind.Utc)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"));
+			w.WriteStringValue((v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : DateTime.SpecifyKind(v, DateTimeKind.Utc)).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
 	}
 
 	private sealed class DateTimeOffsetConverter : JsonConverter<DateTimeOffset>
@@ -45,7 +46,7 @@ public static class Json
 			r.GetDateTimeOffset();
 
 		public override void Write(Utf8JsonWriter w, DateTimeOffset v, JsonSerializerOptions o) =>
-			w.WriteStringValue(v.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"));
+			w.WriteStringValue(v.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
 	}
 
 	public static string Serialize(object value) => JsonSerializer.Serialize(value, Options);

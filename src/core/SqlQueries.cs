@@ -134,7 +134,8 @@ FROM msdb.dbo.sysjobhistory AS h JOIN msdb.dbo.sysjobs AS j ON j.job_id = h.job_
 WHERE h.step_id = 0 AND h.run_date >= CONVERT(int, CONVERT(char(8), DATEADD(day, -2, GETDATE()), 112));",
 
         ["preferred_backup"] = @"
-SELECT d.name, sys.fn_hadr_backup_is_preferred_replica(d.name) AS is_preferred FROM sys.databases AS d WHERE d.replica_id IS NOT NULL;",
+SELECT d.name, ag.name AS ag_name, sys.fn_hadr_backup_is_preferred_replica(d.name) AS is_preferred FROM sys.databases AS d
+JOIN sys.availability_replicas AS ar ON ar.replica_id = d.replica_id JOIN sys.availability_groups AS ag ON ag.group_id = ar.group_id;",
 
         ["restores"] = @"
 SELECT restore_date FROM msdb.dbo.restorehistory WHERE restore_date >= DATEADD(day, -90, GETDATE());",

@@ -4,7 +4,7 @@ using SqlClusterMonitor.Core.Checks;
 namespace SqlClusterMonitor.Tests;
 
 /// <summary>The checks' branches over facts built here: an unreachable instance, a thin quorum, services seen only
-/// from the node.</summary>
+/// from the node, an AD-detached cluster.</summary>
 public class CheckTests
 {
     static Facts OneReplica(string nodeJson)
@@ -63,5 +63,16 @@ public class CheckTests
         s = ServiceChecks.Run(f);
         Assert.Equal((Light.Yellow, "TCP port 1433, dynamic ports 0"), (One(s, "SVC-30", "SQL01").State, One(s, "SVC-30", "SQL01").Value));
         Assert.Equal(Light.Green, One(s, "SVC-35", "SQL01").State);
+    }
+
+    [Fact]
+    public void An_ad_detached_cluster_has_no_listener_computer_object_to_miss()
+    {
+        var f = OneReplica("""{"cluster":{"resources":[{"Type":"Network Name","PrivateProperties":{"Name":"SQLCLU01","ObjectGUID":""}}]}}""");
+        f.Topo.Ags[0] = f.Topo.Ags[0] with { Listeners = [new ListenerInfo("AG1", "AGL1", 1433, [])] };
+        f.Ad = JsonNode.Parse("""{"ok":true,"vcos":[{"name":"AGL1","exists":false}]}""");
+        var ad = AdChecks.Run(f);
+        Assert.Equal(Light.Yellow, One(ad, "AD-01", "SQLCLU01").State);
+        Assert.Equal(Light.Grey, One(ad, "AD-05", "AGL1").State);
     }
 }

@@ -125,7 +125,7 @@ public static class ConfigCheck
                 await File.WriteAllTextAsync(run.ReportFile, Report.Markdown(run));
                 await File.WriteAllTextAsync(Path.Combine(ResultDir, $"config-{run.Id}.json"), Json.Serialize(run));
             }
-            catch (Exception ex) { run.Errors.Add($"Report not written: {ex.Message}"); }
+            catch (Exception ex) { run.ReportFile = null; run.Errors.Add($"Report not written: {ex.Message}"); await File.WriteAllTextAsync(Path.Combine(ResultDir, $"config-{run.Id}.json"), Json.Serialize(run)); }
             _last = run;
 
             Live.Emit("config-done", Summary(run));

@@ -214,7 +214,7 @@ public static class LoginChecks
 
                 // Authentication mode identical across replicas
                 var mode = inst.One("server")?.Num("windows_auth_only");
-                if (mode != null && f.Connected.Count() > 1 && f.Connected.Select(x => x.One("server")?.Num("windows_auth_only")).Distinct().Count() > 1)
+                if (mode != null && f.Connected.Count() > 1 && f.Connected.Select(x => x.One("server")?.Num("windows_auth_only")).OfType<double>().Distinct().Count() > 1)
                     r.Add("LOG-17", "Authentication mode identical", Light.Red, inst.Name,
                         mode == 1 ? "Windows only" : "mixed", "identical on all replicas",
                         "SQL logins fail after a failover.", "2.3", scope: "ABC");

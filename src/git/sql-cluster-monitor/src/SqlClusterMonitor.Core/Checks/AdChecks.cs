@@ -91,6 +91,12 @@ public static class AdChecks
                     + ldapError, "2.2", "BC");
                 continue;
             }
+            if (detached)
+            {
+                r.Grey("AD-05", "Listener computer object (VCO)", l.DnsName,
+                    "AD-detached cluster – listeners have no computer object", "2.2", "BC");
+                continue;
+            }
             var vco = JsonX.A(ad, "vcos").FirstOrDefault(x =>
                 string.Equals(x.S("name"), l.DnsName, StringComparison.OrdinalIgnoreCase));
             if (vco is null || vco.S("error") != null)
