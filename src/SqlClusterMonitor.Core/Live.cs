@@ -61,7 +61,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
     // ------------------------------------------------------------------ lifecycle
 
     public static event Action<string, object>? Broadcast;
-    public static void Emit(string evt, object data) => Broadcast?.Invoke(evt, data!);
+    public static void Emit(string evt, object data) => Broadcast?.Invoke(evt, data);
 
     public static void Start()
     {
@@ -239,7 +239,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
         lock (Gate) { health = _health; misc = _misc; hAt = _healthAt; mAt = _miscAt; }
         return new
         {
-            config = cfg == null ? null : (object?)ConfigCheck.Summary(cfg),
+            config = cfg == null ? null : ConfigCheck.Summary(cfg),
             health = new { at = hAt, state = Lights.Worst(health), red = health.Count(c => c.State == Light.Red), yellow = health.Count(c => c.State == Light.Yellow) },
             performance = new { state = PerfState() },
             misc = new { at = mAt, state = Lights.Worst(misc), red = misc.Count(c => c.State == Light.Red), yellow = misc.Count(c => c.State == Light.Yellow) },
@@ -347,13 +347,7 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
                         {
                             try
                             {
-                                var name = i.Name;
-                                var rows = await Sql.Query(i.Endpoint, @"
-CREATE TABLE #d (create_time datetime, component_type sysname, component_name sysname, state int, state_desc sysname, data xml);
-INSERT #d EXEC sys.sp_server_diagnostics;
-SELECT component_type, component_name, state, state_desc FROM #d;
-DROP TABLE #d;", null, null, 30);
-                                Diagnostics[name] = rows;
+                                Diagnostics[i.Name] = await Sql.Query(i.Endpoint, HealthChecks.Diagnostics, null, null, 30);
                             }
                             catch (Exception ex)
                             {
@@ -722,16 +716,7 @@ DROP TABLE #d;", null, null, 30);
                     try
                     {
                         // Performance counters (AG, replica flow control, views) + wait statistics + thread pool in one roundtrip.
-                        var rs = await Sql.QueryAll(i.Endpoint, @"
-SELECT RTRIM(object_name) AS object_name, RTRIM(counter_name) AS counter_name, RTRIM(instance_name) AS instance_name, cntr_value, cntr_type
-FROM sys.dm_os_performance_counters
-WHERE object_name LIKE N'%:Database Replica%' OR object_name LIKE N'%:Availability Replica%'
-   OR (object_name LIKE N'%:Databases%' AND counter_name IN (N'Transactions/sec', N'Write Transactions/sec', N'Log Bytes Flushed/sec', N'Percent Log Used'))
-   OR (object_name LIKE N'%:SQL Statistics%' AND counter_name = N'Batch Requests/sec');
-SELECT wait_type, waiting_tasks_count, wait_time_ms FROM sys.dm_os_wait_stats
-WHERE wait_type IN (N'HADR_SYNC_COMMIT', N'WRITELOG', N'HADR_GROUP_COMMIT', N'HADR_DATABASE_FLOW_CONTROL', N'HADR_TRANSPORT_FLOW_CONTROL', N'THREADPOOL');
-SELECT SUM(s.active_workers_count) AS active_workers, MAX(si.max_workers_count) AS max_workers
-FROM sys.dm_os_schedulers AS s CROSS JOIN sys.dm_os_sys_info AS si WHERE s.status = N'VISIBLE ONLINE';", null, null, 30);
+                        var rs = await Sql.QueryAll(i.Endpoint, Perf.CounterQuery, null, null, 30);
                         foreach (var kv in Perf.FromCounters(i.Name, now, rs.ElementAtOrDefault(0) ?? new(),
                             rs.ElementAtOrDefault(1) ?? new(), rs.ElementAtOrDefault(2)?.FirstOrDefault()))
                         {
@@ -749,16 +734,7 @@ FROM sys.dm_os_schedulers AS s CROSS JOIN sys.dm_os_sys_info AS si WHERE s.statu
                 {
                     try
                     {
-                        var rows = await Sql.Query(p.Endpoint, @"
-SELECT ag.name AS ag_name, ar.replica_server_name, ar.availability_mode_desc, DB_NAME(drs.database_id) AS database_name,
-       drs.is_primary_replica, drs.synchronization_state_desc, drs.log_send_queue_size, drs.log_send_rate,
-       drs.redo_queue_size, drs.redo_rate, drs.secondary_lag_seconds, drs.last_commit_time,
-       DATEDIFF(second, drs.last_commit_time, p.last_commit_time) AS est_data_loss_s
-FROM sys.dm_hadr_database_replica_states AS drs
-JOIN sys.availability_replicas AS ar ON ar.replica_id = drs.replica_id
-JOIN sys.availability_groups AS ag ON ag.group_id = drs.group_id
-LEFT JOIN sys.dm_hadr_database_replica_states AS p ON p.group_database_id = drs.group_database_id AND p.is_primary_replica = 1
-WHERE drs.is_primary_replica = 0", null, null, 30);
+                        var rows = await Sql.Query(p.Endpoint, Perf.QueueQuery, null, null, 30);
                         foreach (var r in rows)
                         {
                             foreach (var (m, v) in Perf.FromQueues(r))
@@ -769,7 +745,7 @@ WHERE drs.is_primary_replica = 0", null, null, 30);
                     }
                     catch (Exception ex)
                     {
-                        error = p!.Name + ": " + ex.Message;
+                        error = p.Name + ": " + ex.Message;
                     }
                 }
 
