@@ -6,7 +6,7 @@ namespace SqlClusterMonitor.Core;
 
 public static class Collector
 {
-    /// <summary>Stage 1: topology + all SQL instance queries + per-node system/network collection.</summary>
+    /// <summary>Topology + all SQL instance queries + per-node system/network collection.</summary>
     public static async Task<Facts> Collect(Action<string>? progress = null)
     {
         progress?.Invoke("Discovering the topology");

@@ -557,13 +557,13 @@ WHERE object_name IN (N'availability_replica_state_change', N'availability_group
                     {
                         var rows = await Sql.Query(inst.Endpoint, SqlQueries.Config["failed_logins"]);
                         var since = at.ToLocalTime();
-                        var since2 = rows.Where(x => x.Date("LogDate") is { } d && d > since).ToList();
-                        var missing = since2.Select(x => Regex.Match(x.Str("Text") ?? "", "State:? (\\d+)").Groups[1].Value)
+                        var failed = rows.Where(x => x.Date("LogDate") is { } d && d > since).ToList();
+                        var missing = failed.Select(x => Regex.Match(x.Str("Text") ?? "", "State:? (\\d+)").Groups[1].Value)
                             .Where(s => s is "5" or "8").ToList();
                         AddIncident(new Incident(DateTime.UtcNow, "monitor", "logins after failover", newPrimary,
-                            since2.Count == 0 ? Light.Green : missing.Count > 0 ? Light.Red : Light.Yellow,
-                            since2.Count == 0 ? "no failed logins since the role change"
-                                : $"{since2.Count} failed login(s) since the role change ({missing.Count} missing login / wrong password)"));
+                            failed.Count == 0 ? Light.Green : missing.Count > 0 ? Light.Red : Light.Yellow,
+                            failed.Count == 0 ? "no failed logins since the role change"
+                                : $"{failed.Count} failed login(s) since the role change ({missing.Count} missing login / wrong password)"));
                     }
                     catch (Exception ex)
                     {

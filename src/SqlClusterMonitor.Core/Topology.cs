@@ -133,7 +133,7 @@ public sealed class Topology
             var extra = AppConfig.Current.Environment.Instances.FirstOrDefault(i => i.Split(',')[0].Equals(n, StringComparison.OrdinalIgnoreCase));
             SqlEndpoint ep;
             if (isEntry && EntryIsInstance(cfg.Server, n, listenerIps)) ep = entry with { Name = n };
-            else if (extra is not null && extra.Contains(',') && int.TryParse(extra.Split(',')[1], out var ep2)) ep = await EndpointFor(n, domain, cfg.Port) with { Port = ep2 };
+            else if (extra is not null && extra.Contains(',') && int.TryParse(extra.Split(',')[1], out var extraPort)) ep = await EndpointFor(n, domain, cfg.Port) with { Port = extraPort };
             else ep = await EndpointFor(n, domain, cfg.Port);
             var j = n.Split('\\', 2);
             instances.Add(new InstanceInfo(n, j[0], j.Length > 1 ? j[1] : "", ep));

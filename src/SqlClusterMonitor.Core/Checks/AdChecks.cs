@@ -159,36 +159,36 @@ public static class AdChecks
             var localAccounts = engines.Where(e => !Collector.IsDomainAccount(e.svc.Str("service_account") ?? ""))
                                        .ToList();
             int distinct = accounts.Distinct(StringComparer.OrdinalIgnoreCase).Count();
-            Light cfg;
-            string? cfgFix = null;
+            Light state;
+            string? detail = null;
             if (localAccounts.Count > 0 && engines.Count > 1)
             {
                 bool compAccounts = f.All("endpoint_perms")
                     .SelectMany(x => x.Item2).Any(p => (p.Str("grantee") ?? "").EndsWith("$"));
-                cfg = compAccounts ? Light.Yellow : Light.Red;
-                cfgFix = "Virtual / local accounts authenticate as the computer account: "
+                state = compAccounts ? Light.Yellow : Light.Red;
+                detail = "Virtual / local accounts authenticate as the computer account: "
                     + Fmt.Join(localAccounts.Select(l => $"{l.Item1.Name}: {l.Item2.Str("service_account")}"))
                     + (compAccounts
                         ? " – endpoint logins for computer accounts exist." : " – no endpoint logins for DOMAIN\\NODE$ found.");
             }
             else if (localAccounts.Count > 0)
             {
-                cfg = Light.Yellow;
-                cfgFix = "Single instance with a virtual / local account – use a domain account or "
+                state = Light.Yellow;
+                detail = "Single instance with a virtual / local account – use a domain account or "
                     + "gMSA before adding replicas.";
             }
             else
-                cfg = distinct == 1 ? Light.Green : Light.Yellow;
+                state = distinct == 1 ? Light.Green : Light.Yellow;
             // A different account per replica does not block availability, but the endpoint rights
             // and the SPN become harder to maintain: note it, severity stays given by the
             // compatibility problems above.
-            if (cfg != Light.Red && localAccounts.Count == 0 && distinct > 1)
-                cfgFix = "Different domain accounts per replica – endpoint logins needed, listener "
+            if (state != Light.Red && localAccounts.Count == 0 && distinct > 1)
+                detail = "Different domain accounts per replica – endpoint logins needed, listener "
                     + "SPN can only be on one account.";
-            r.Add("AD-08", "SQL Server service account", cfg,
+            r.Add("AD-08", "SQL Server service account", state,
                 t.Ags.FirstOrDefault()?.Name ?? t.EntryServerName,
                 Fmt.Join(engines.Select(e => $"{e.Item1.Name}: {e.Item2.Str("service_account")}")),
-                "same domain account or gMSA on all replicas", cfgFix, "2.3");
+                "same domain account or gMSA on all replicas", detail, "2.3");
         }
 
         foreach (var a in ldapOk ? JsonX.A(ad, "accounts") : Enumerable.Empty<JsonNode>())
@@ -206,18 +206,18 @@ public static class AdChecks
                 continue;
             }
             var issues = new List<string>();
-            var cfg = Light.Green;
-            if (a.B("enabled") != true) { cfg = Light.Red; issues.Add("disabled"); }
-            if (a.B("lockedOut") == true) { cfg = Light.Red; issues.Add("locked out"); }
+            var state = Light.Green;
+            if (a.B("enabled") != true) { state = Light.Red; issues.Add("disabled"); }
+            if (a.B("lockedOut") == true) { state = Light.Red; issues.Add("locked out"); }
             bool gmsa = a.B("gmsa") == true;
             if (!gmsa && a.B("passwordNeverExpires") != true
                       && Fmt.Date(a.S("passwordExpires")) is { } exp)
             {
                 double daysLeft = (exp - DateTime.UtcNow).TotalDays;
-                if (daysLeft < 7) { cfg = Light.Red; issues.Add($"password expires in {daysLeft:0} days"); }
-                else if (daysLeft < 30) { cfg = Lights.Worst(cfg, Light.Yellow); issues.Add($"password expires in {daysLeft:0} days"); }
+                if (daysLeft < 7) { state = Light.Red; issues.Add($"password expires in {daysLeft:0} days"); }
+                else if (daysLeft < 30) { state = Lights.Worst(state, Light.Yellow); issues.Add($"password expires in {daysLeft:0} days"); }
             }
-            r.Add("AD-09", "Service account state", cfg, acctName,
+            r.Add("AD-09", "Service account state", state, acctName,
                 issues.Count > 0 ? Fmt.Join(issues)
                     : (!gmsa && a.B("passwordNeverExpires") == true
                         ? "enabled, password never expires" : gmsa ? "gMSA, enabled" : "enabled"),
@@ -305,8 +305,8 @@ public static class AdChecks
         // --- AD-14 Kerberos vs NTLM through the listener --------------------------------- 2.4 --
         foreach (var ag in t.Ags)
         {
-            var op = f.Primary(ag.Name);
-            var conns = op?.Rows("connections");
+            var primary = f.Primary(ag.Name);
+            var conns = primary?.Rows("connections");
             if (conns == null || ag.Listeners.Count == 0) continue;
             var ips = ag.Listeners.SelectMany(l => l.Ips).ToHashSet();
             var viaListener = conns.Where(c => ips.Contains(c.Str("local_net_address") ?? "")).ToList();
@@ -348,9 +348,9 @@ public static class AdChecks
             if (tm.S("w32timeType") is { } wt)
             {
                 bool rightType = wt.Equals("NT5DS", StringComparison.OrdinalIgnoreCase);
-                var cfg = rightType ? (tm.D("vmicProviderEnabled") == 1 ? Light.Yellow : Light.Green)
+                var state = rightType ? (tm.D("vmicProviderEnabled") == 1 ? Light.Yellow : Light.Green)
                     : wt.Equals("NoSync", StringComparison.OrdinalIgnoreCase) ? Light.Red : Light.Yellow;
-                r.Add("AD-16", "Time source of the node", cfg, node,
+                r.Add("AD-16", "Time source of the node", state, node,
                     wt + (wt.Equals("NTP", StringComparison.OrdinalIgnoreCase) ? " " + tm.S("ntpServer") : "")
                     + (tm.D("vmicProviderEnabled") == 1 ? ", hypervisor time provider enabled" : ""),
                     "NT5DS (domain hierarchy)",
@@ -360,16 +360,16 @@ public static class AdChecks
         }
 
         // --- AD-17 DNS record ownership -------------------------------------------------- 2.5 --
-        foreach (var r2 in ldapOk ? JsonX.A(ad, "dnsRecords") : Enumerable.Empty<JsonNode>())
+        foreach (var record in ldapOk ? JsonX.A(ad, "dnsRecords") : Enumerable.Empty<JsonNode>())
         {
-            if (r2.B("exists") != true)
-                r.Grey("AD-17", "Cluster may update the listener DNS record", r2.S("name") ?? "",
+            if (record.B("exists") != true)
+                r.Grey("AD-17", "Cluster may update the listener DNS record", record.S("name") ?? "",
                     "record object not found in DomainDnsZones (zone not AD-integrated, other "
                     + "partition or static record)", "2.5", "BC");
             else
-                r.Add("AD-17", "Cluster may update the listener DNS record", r2.B("cnoWrite") == true
-                        ? Light.Green : Light.Red, r2.S("name") ?? "", $"owner {r2.S("owner")}",
-                    "CNO has write access", r2.B("cnoWrite") == true ? null
+                r.Add("AD-17", "Cluster may update the listener DNS record", record.B("cnoWrite") == true
+                        ? Light.Green : Light.Red, record.S("name") ?? "", $"owner {record.S("owner")}",
+                    "CNO has write access", record.B("cnoWrite") == true ? null
                         : "The record was probably created manually – the cluster cannot update it "
                         + "on failover.", "2.5", null, "BC");
         }
@@ -388,8 +388,8 @@ public static class AdChecks
             .Where(x => x.accounts.Count > 0 && !x.accounts.Any(o => o.TrimEnd('$')
                 .Equals(serviceAccount.TrimEnd('$'), StringComparison.OrdinalIgnoreCase)))
             .Select(x => x.spn + " on " + Fmt.Join(x.accounts)).ToList();
-        var cfg = wrongAccount.Count > 0 ? Light.Red : missing.Count > 0 ? Light.Yellow : Light.Green;
-        r.Add(id, title, cfg, target,
+        var state = wrongAccount.Count > 0 ? Light.Red : missing.Count > 0 ? Light.Yellow : Light.Green;
+        r.Add(id, title, state, target,
             missing.Count == 0 && wrongAccount.Count == 0 ? "all registered"
                 : Fmt.Join(missing.Select(m => "missing " + m)
                     .Concat(wrongAccount.Select(w => "wrong account: " + w))),

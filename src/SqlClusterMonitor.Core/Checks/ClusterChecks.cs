@@ -115,10 +115,10 @@ namespace SqlClusterMonitor.Core.Checks
             var why = f.Nodes.Count == 0 ? "no nodes collected" : f.NodeError(f.Nodes.Keys.First(), "cluster");
             if (info == null)
             {
-                foreach (var (id, name, ags) in new[] {
+                foreach (var (id, name, section) in new[] {
                     ("CLU-06", "Dynamic quorum", "2.2"), ("CLU-07", "Same-subnet heartbeat timeout", "2.3"),
                     ("CLU-12", "Redundant cluster networks", "2.4"), ("CLU-14", "AG group failback / failover policy", "2.5") })
-                    r.Grey(id, name, clusterName, "Cluster API (root\\MSCluster) not readable: " + why, ags);
+                    r.Grey(id, name, clusterName, "Cluster API (root\\MSCluster) not readable: " + why, section);
             }
             else
             {

@@ -49,15 +49,15 @@ public static class DnsChecks
             }
         }
 
-        var ttls = new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase);
+        var registerAllIps = new Dictionary<string, double?>(StringComparer.OrdinalIgnoreCase);
         foreach (var l in topo.Ags.SelectMany(a => a.Listeners))
         {
-            var res0 = Cim.Resources(cluster, "Network Name").FirstOrDefault(x => string.Equals(JsonX.S(Cim.Private(x), "DnsName"), l.DnsName, StringComparison.OrdinalIgnoreCase));
-            if (res0 is null) { res.Grey("DNS-04", "RegisterAllProvidersIP / HostRecordTTL", l.DnsName, cluster is null ? "cluster API not readable" : "network name resource not found", "2.2", "BC"); continue; }
-            var p = Cim.Private(res0);
+            var nameResource = Cim.Resources(cluster, "Network Name").FirstOrDefault(x => string.Equals(JsonX.S(Cim.Private(x), "DnsName"), l.DnsName, StringComparison.OrdinalIgnoreCase));
+            if (nameResource is null) { res.Grey("DNS-04", "RegisterAllProvidersIP / HostRecordTTL", l.DnsName, cluster is null ? "cluster API not readable" : "network name resource not found", "2.2", "BC"); continue; }
+            var p = Cim.Private(nameResource);
             var all = JsonX.D(p, "RegisterAllProvidersIP");
             var ttl = JsonX.D(p, "HostRecordTTL");
-            ttls[l.DnsName] = all;
+            registerAllIps[l.DnsName] = all;
             var multi = multiSubnet.Contains(l.Ag);
             var (sev, msg) = !multi ? (Light.Green, "Single-subnet listener: informational.")
                 : all == 1 ? (Light.Green, "All listener IPs are registered – every client must use MultiSubnetFailover=True.")
@@ -67,7 +67,7 @@ public static class DnsChecks
                 $"RegisterAllProvidersIP {Fmt.N(all)}, HostRecordTTL {Fmt.N(ttl)} s",
                 multi ? "1 with MultiSubnetFailover clients, or 0 with TTL ≤ 300 s" : "–",
                 msg, "2.2", sev == Light.Red
-                    ? $"Get-ClusterResource '{JsonX.S(res0, "Name")}' | Set-ClusterParameter HostRecordTTL 300   # then take the network name offline/online"
+                    ? $"Get-ClusterResource '{JsonX.S(nameResource, "Name")}' | Set-ClusterParameter HostRecordTTL 300   # then take the network name offline/online"
                     : null, "BC", !multi);
         }
 
@@ -85,17 +85,17 @@ public static class DnsChecks
                 "resolves on all servers", failed.Count > 0 ? "Clients using these DNS servers cannot connect." : null, "2.3", null, "BC");
 
             var gotIps = a.SelectMany(a => a.Addresses).Distinct().ToList();
-            var ip = l.Ips.Where(ip => f.Primary(l.Ag)?.Rows("listener_ips")?.Any(x => x.Str("ip_address") == ip && x.Str("state_desc") == "ONLINE") == true).ToList();
-            var sameAll = ttls.TryGetValue(l.DnsName, out var atd) && atd == 1;
+            var onlineIps = l.Ips.Where(ip => f.Primary(l.Ag)?.Rows("listener_ips")?.Any(x => x.Str("ip_address") == ip && x.Str("state_desc") == "ONLINE") == true).ToList();
+            var sameAll = registerAllIps.TryGetValue(l.DnsName, out var registerAll) && registerAll == 1;
             var stale = gotIps.Except(l.Ips).ToList();
             string? msg = null;
             var sev = gotIps.Count == 0 ? Light.Red
                 : sameAll ? (l.Ips.All(gotIps.Contains) && stale.Count == 0 ? Light.Green : stale.Count > 0 ? Light.Yellow : Light.Red)
-                : (ip.Count > 0 && !ip.Any(gotIps.Contains) ? Light.Red : stale.Count > 0 ? Light.Yellow : Light.Green);
+                : (onlineIps.Count > 0 && !onlineIps.Any(gotIps.Contains) ? Light.Red : stale.Count > 0 ? Light.Yellow : Light.Green);
             if (stale.Count > 0) msg = "Addresses that are not listener IPs: " + Fmt.Join(stale) + " (stale or manually created records).";
             else if (sev == Light.Red && gotIps.Count > 0) msg = "DNS does not return the online listener IP – stale record after failover?";
             res.Add("DNS-06", "Listener A records match the listener IPs", sev, fqdn,
-                Fmt.Join(gotIps), sameAll ? "all listener IPs: " + Fmt.Join(l.Ips) : "the online IP: " + Fmt.Join(ip), msg, "2.3", null, "BC");
+                Fmt.Join(gotIps), sameAll ? "all listener IPs: " + Fmt.Join(l.Ips) : "the online IP: " + Fmt.Join(onlineIps), msg, "2.3", null, "BC");
 
             var ttlMin = a.SelectMany(a => a.Records.Where(x => x.Type == "A").Select(x => x.Ttl)).ToList();
             if (ttlMin.Count > 0) res.Add("DNS-18", "TTL returned by DNS", Light.Green, fqdn, $"{ttlMin.Max()} s", "≤ HostRecordTTL",
@@ -106,8 +106,8 @@ public static class DnsChecks
         {
             if (g.Count() < 2) continue;
             var sets = g.Select(a => string.Join(",", a.Addresses.OrderBy(x => x))).Distinct().ToList();
-            var ls = topo.Ags.SelectMany(a => a.Listeners).Any(l => topo.Fqdn(l.DnsName).Equals(g.Key, StringComparison.OrdinalIgnoreCase));
-            res.Add("DNS-07", "Same answer on all DNS servers", sets.Count == 1 ? Light.Green : ls ? Light.Red : Light.Yellow, g.Key,
+            var isListener = topo.Ags.SelectMany(a => a.Listeners).Any(l => topo.Fqdn(l.DnsName).Equals(g.Key, StringComparison.OrdinalIgnoreCase));
+            res.Add("DNS-07", "Same answer on all DNS servers", sets.Count == 1 ? Light.Green : isListener ? Light.Red : Light.Yellow, g.Key,
                 Fmt.Join(g.Select(a => $"{a.Server}: " + (a.Addresses.Any() ? string.Join("/", a.Addresses) : a.Error ?? a.RCode))),
                 "identical", sets.Count == 1 ? null : "AD-integrated zone replication or forwarders broken (or within the replication interval after a change).", "2.3", null, "ABC");
         }
@@ -126,11 +126,11 @@ public static class DnsChecks
             var fqdn = topo.Fqdn(n.Name).ToLowerInvariant();
             var a = f.Dns.Where(d => d.Type == "A" && d.Name == fqdn).ToList();
             if (a.Count == 0) continue;
-            var cfg = a.SelectMany(a => a.Addresses).Distinct().ToList();
-            if (cfg.Count == 0) { res.Add("DNS-09", "Node name resolves to the client IP", Light.Red, fqdn, "does not resolve", "client network IP", null, "2.3", null, "ABC"); continue; }
-            var client = nets.Count == 0 ? [] : cfg.Where(ip => !nets.Any(x => (((int?)JsonX.D(x, "Role") ?? 0) & 2) == 2 && InSubnet(ip, JsonX.S(x, "Address"), JsonX.S(x, "AddressMask")))).ToList();
-            res.Add("DNS-09", "Node name resolves to the client IP", client.Count == 0 ? Light.Green : client.Count < cfg.Count ? Light.Yellow : Light.Red,
-                fqdn, Fmt.Join(cfg), "only IPs of client networks", client.Count > 0 ? "Not in a client network: " + Fmt.Join(client) + " – disable DNS registration on heartbeat / storage NICs." : null, "2.3", null, "ABC");
+            var resolved = a.SelectMany(a => a.Addresses).Distinct().ToList();
+            if (resolved.Count == 0) { res.Add("DNS-09", "Node name resolves to the client IP", Light.Red, fqdn, "does not resolve", "client network IP", null, "2.3", null, "ABC"); continue; }
+            var client = nets.Count == 0 ? [] : resolved.Where(ip => !nets.Any(x => (((int?)JsonX.D(x, "Role") ?? 0) & 2) == 2 && InSubnet(ip, JsonX.S(x, "Address"), JsonX.S(x, "AddressMask")))).ToList();
+            res.Add("DNS-09", "Node name resolves to the client IP", client.Count == 0 ? Light.Green : client.Count < resolved.Count ? Light.Yellow : Light.Red,
+                fqdn, Fmt.Join(resolved), "only IPs of client networks", client.Count > 0 ? "Not in a client network: " + Fmt.Join(client) + " – disable DNS registration on heartbeat / storage NICs." : null, "2.3", null, "ABC");
         }
 
         foreach (var n in topo.Nodes.Where(n => n.Address is not null))
@@ -194,7 +194,7 @@ public static class DnsChecks
                 var st = JsonX.B(r, "static") == true;
                 var owner = topo.Ags.SelectMany(a => a.Listeners).FirstOrDefault(l => topo.Fqdn(l.DnsName).Equals(name, StringComparison.OrdinalIgnoreCase));
                 var inAg = owner is not null && multiSubnet.Contains(owner.Ag);
-                var sameAll = owner is not null && ttls.TryGetValue(owner.DnsName, out var atd) && atd == 1;
+                var sameAll = owner is not null && registerAllIps.TryGetValue(owner.DnsName, out var registerAll) && registerAll == 1;
                 res.Add("DNS-14", "Record is dynamic (owned by the cluster)", !st ? Light.Green : inAg && !sameAll ? Light.Red : Light.Yellow,
                     $"{srv}: {name} → {JsonX.S(r, "ip")}", st ? "static" : "dynamic", "dynamic",
                     st ? "Static records are not updated on failover; delete them and let the cluster re-register." : null, "2.4", null, "BC");

@@ -54,23 +54,23 @@ public static class FirewallChecks
                     "DomainAuthenticated", publicNets.Count > 0 ? "Rules scoped to the domain profile do not apply on these interfaces (NLA started before a DC was reachable?)." : null, "2.2");
 
             var rules = fw.A("rules").Where(x => x.S("enabled") == "True" && x.S("direction") == "Inbound" && x.S("action") == "Allow").ToList();
-            var teams = new List<(int port, string proto, string purpose)>();
+            var ports = new List<(int port, string proto, string purpose)>();
             // every instance endpoint on this node
             foreach (InstanceInfo inst in t.Instances.Where(i => i.Host.Equals(node, StringComparison.OrdinalIgnoreCase) && i.Endpoint.Port > 0))
-                teams.Add((inst.Endpoint.Port, "TCP", "instance " + inst.Name));
-            teams.AddRange(listenerPorts.Select(p => (p, "TCP", "listener")));
-            teams.AddRange(mirPorts.Select(p => (p, "TCP", "mirroring endpoint")));
-            if (namedInstances) teams.Add((1434, "UDP", "SQL Browser"));
-            if (t.ClusterName is not null) teams.Add((3343, "UDP", "cluster service"));
+                ports.Add((inst.Endpoint.Port, "TCP", "instance " + inst.Name));
+            ports.AddRange(listenerPorts.Select(p => (p, "TCP", "listener")));
+            ports.AddRange(mirPorts.Select(p => (p, "TCP", "mirroring endpoint")));
+            if (namedInstances) ports.Add((1434, "UDP", "SQL Browser"));
+            if (t.ClusterName is not null) ports.Add((3343, "UDP", "cluster service"));
 
-            foreach ((int port, string proto, string purpose) in teams.Distinct())
+            foreach ((int port, string proto, string purpose) in ports.Distinct())
             {
-                JsonNode? ep = rules.FirstOrDefault(x =>
+                JsonNode? rule = rules.FirstOrDefault(x =>
                 {
                     string prof = x.S("profile") ?? "";
                     if (!prof.Contains("Any") && !prof.Contains("Domain")) return false;
-                    string proto2 = x.S("protocol") ?? "";
-                    if (proto2 != "Any" && !proto2.Equals(proto, StringComparison.OrdinalIgnoreCase)) return false;
+                    string ruleProtocol = x.S("protocol") ?? "";
+                    if (ruleProtocol != "Any" && !ruleProtocol.Equals(proto, StringComparison.OrdinalIgnoreCase)) return false;
                     var locals = x.A("localPort").Select(p => p.ToString()).ToList();
                     if (locals.Count == 0 && x.S("localPort") is { } s) locals.Add(s);
                     string prog = x.S("program") ?? "";
@@ -83,11 +83,11 @@ public static class FirewallChecks
                 });
 
                 // a disabled firewall blocks nothing – FW-01 reports the state
-                bool covered = !domainActive || ep is not null;
+                bool covered = !domainActive || rule is not null;
                 shouldOpen.Add((node, proto + " " + port, covered));
                 b.Add("FW-03", "Inbound rule for the " + purpose + " port",
                     covered ? Light.Green : Light.Red, node + ": " + proto + " " + port,
-                    !domainActive ? "firewall disabled for the domain profile" : ep is not null ? "rule \"" + ep.S("name") + "\"" : "no enabled allow rule",
+                    !domainActive ? "firewall disabled for the domain profile" : rule is not null ? "rule \"" + rule.S("name") + "\"" : "no enabled allow rule",
                     "enabled inbound allow rule (domain profile)",
                     covered ? (domainActive ? null : "Covered because the firewall is off – see FW-01.") :
                     purpose == "listener" ? "Most frequent cause of \"failover OK, application down\": the listener moves to this node and the port is closed." : null,

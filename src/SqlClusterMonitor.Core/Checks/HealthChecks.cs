@@ -87,13 +87,13 @@ DROP TABLE #d;
             }
 
             if (p != null && p.Rows("ag_states") is { } ags
-                && ags.FirstOrDefault(a => a.Str("ag_name") == ag.Name) is { } aas)
+                && ags.FirstOrDefault(a => a.Str("ag_name") == ag.Name) is { } agState)
             {
-                var rec = aas.Str("primary_recovery_health_desc");
+                var rec = agState.Str("primary_recovery_health_desc");
                 res.Add("H-02", "Primary replica", rec == "ONLINE" ? Light.Green : Light.Yellow, ag.Name,
-                    aas.Str("primary_replica") + " (" + rec + ")", "ONLINE", clause: "2.2",
+                    agState.Str("primary_replica") + " (" + rec + ")", "ONLINE", clause: "2.2",
                     evidence: "sql:sys.dm_hadr_availability_replica_states.primary_recovery_health_desc");
-                var sh = aas.Str("synchronization_health_desc");
+                var sh = agState.Str("synchronization_health_desc");
                 res.Add("H-03", "AG synchronisation health",
                     sh == "HEALTHY" ? Light.Green : sh == "PARTIALLY_HEALTHY" ? Light.Yellow : Light.Red, ag.Name,
                     sh, "HEALTHY", clause: "2.2", evidence: "sql:…synchronization_health_desc");
@@ -174,25 +174,25 @@ DROP TABLE #d;
             if (i.Rows("xe_alwayson") is { } xs && t.HasAg)
             {
                 var s = xs.FirstOrDefault();
-                bool ag = s != null && s.Num("running") == 1, all = s?.Bool("startup_state") == true;
-                res.Add("H-21", "AlwaysOn_health session", s == null ? Light.Red : ag && all ? Light.Green : Light.Yellow,
-                    i.Name, s == null ? "missing" : (ag ? "running" : "stopped") + ", start with server " + (all ? "on" : "off"),
+                bool running = s != null && s.Num("running") == 1, atStartup = s?.Bool("startup_state") == true;
+                res.Add("H-21", "AlwaysOn_health session", s == null ? Light.Red : running && atStartup ? Light.Green : Light.Yellow,
+                    i.Name, s == null ? "missing" : (running ? "running" : "stopped") + ", start with server " + (atStartup ? "on" : "off"),
                     "running, starts with the server",
-                    ag && all ? null : "Without it there is no history of role changes, lease expirations and AG errors (incident timeline).",
+                    running && atStartup ? null : "Without it there is no history of role changes, lease expirations and AG errors (incident timeline).",
                     clause: "2.6",
                     evidence: "sql:sys.dm_xe_sessions / sys.dm_xe_session_objects (admin)",
                     fix: s == null ? null
-                       : (ag ? "" : "ALTER EVENT SESSION [AlwaysOn_health] ON SERVER STATE = START;\n")
-                       + (all ? "" : "ALTER EVENT SESSION [AlwaysOn_health] ON SERVER WITH (STARTUP_STATE = ON);"));
+                       : (running ? "" : "ALTER EVENT SESSION [AlwaysOn_health] ON SERVER STATE = START;\n")
+                       + (atStartup ? "" : "ALTER EVENT SESSION [AlwaysOn_health] ON SERVER WITH (STARTUP_STATE = ON);"));
             }
 
             // H-09: the 'events' component is skipped – its error events belong in the incident timeline.
-            foreach (var cfg in i.Rows("diagnostics") ?? new List<Row>())
+            foreach (var component in i.Rows("diagnostics") ?? new List<Row>())
             {
-                var st = cfg.Str("state_desc") ?? "";
-                if (cfg.Str("component_name") != "events")
+                var st = component.Str("state_desc") ?? "";
+                if (component.Str("component_name") != "events")
                     res.Add("H-09", "Internal diagnostics", st == "clean" ? Light.Green : st == "warning" ? Light.Yellow : st == "error" ? Light.Red : Light.Yellow,
-                        i.Name + ": " + cfg.Str("component_name"), st, "clean",
+                        i.Name + ": " + component.Str("component_name"), st, "clean",
                         clause: "2.5", evidence: "sql:sys.sp_server_diagnostics");
             }
         }
@@ -241,8 +241,8 @@ DROP TABLE #d;
             {
                 var st = Cim.NetworkState(JsonX.D(net, "state"));
                 var role = (int)(JsonX.D(net, "role") ?? 0);
-                var therad = (role & 2) == 2 && nets.Count(x => ((int)(JsonX.D(x, "role") ?? 0) & 2) == 2) == 1;
-                res.Add("H-14", "Cluster network", st == "Up" ? Light.Green : therad ? Light.Red : Light.Yellow,
+                var onlyClientNetwork = (role & 2) == 2 && nets.Count(x => ((int)(JsonX.D(x, "role") ?? 0) & 2) == 2) == 1;
+                res.Add("H-14", "Cluster network", st == "Up" ? Light.Green : onlyClientNetwork ? Light.Red : Light.Yellow,
                     JsonX.S(net, "name") ?? "", st + ", " + Cim.NetworkRole(JsonX.D(net, "role")), "Up", clause: "2.1",
                     evidence: "cim:MSCluster_Network.Role/State");
             }
@@ -253,12 +253,12 @@ DROP TABLE #d;
 
             foreach (var ag in t.Ags)
             {
-                var res0 = JsonX.A(cluster, "resources").FirstOrDefault(x =>
+                var agResource = JsonX.A(cluster, "resources").FirstOrDefault(x =>
                     JsonX.S(x, "type") == "SQL Server Availability Group" && string.Equals(JsonX.S(x, "name"), ag.Name, StringComparison.OrdinalIgnoreCase));
-                if (res0 != null)
+                if (agResource != null)
                 {
-                    var rstate = Cim.ResourceState(JsonX.D(res0, "state"));
-                    var owner = JsonX.S(res0, "ownerNode") ?? "";
+                    var rstate = Cim.ResourceState(JsonX.D(agResource, "state"));
+                    var owner = JsonX.S(agResource, "ownerNode") ?? "";
                     // OwnerGroup is the AG's name, not the node hosting it
                     var primary = ag.Primary?.Split('\\')[0];
                     var right = primary == null || owner.Equals(primary, StringComparison.OrdinalIgnoreCase);

@@ -120,12 +120,12 @@ public static class LoginChecks
                 var sids = inst.Rows("logins")?.Select(l => l.Str("sid")).ToHashSet();
                 if (sids == null || agUsers.Count == 0) continue;
                 var orphans = agUsers.Where(u => !sids.Contains(u.Str("sid"))).ToList();
-                var windowsOrphans = orphans.Where(u => u.Str("type") == "S").ToList();
+                var sqlOrphans = orphans.Where(u => u.Str("type") == "S").ToList();
                 r.Add("LOG-08", "No orphaned users in AG databases",
-                    windowsOrphans.Count > 0 ? Light.Red : orphans.Count > 0 ? Light.Yellow : Light.Green, inst.Name,
+                    sqlOrphans.Count > 0 ? Light.Red : orphans.Count > 0 ? Light.Yellow : Light.Green, inst.Name,
                     orphans.Count == 0 ? $"{agUsers.Count} user(s) mapped" : Fmt.Join(orphans.Take(15).Select(u => u.Str("database_name") + "." + u.Str("user_name"))),
                     "a login for every user",
-                    orphans.Count > windowsOrphans.Count ? "Windows users without a login may get access through a Windows group login." : null,
+                    orphans.Count > sqlOrphans.Count ? "Windows users without a login may get access through a Windows group login." : null,
                     "2.1", null, scope: "BC");
             }
         }
@@ -191,9 +191,9 @@ public static class LoginChecks
                 {
                     var sysadmins = roles.Where(m => m.Str("role_name") == "sysadmin").Select(m => m.Str("member_name") ?? "")
                                          .Where(m => !m.StartsWith("NT SERVICE\\", StringComparison.OrdinalIgnoreCase) && m != @"NT AUTHORITY\SYSTEM" && m != sa?.Str("name")).ToList();
-                    bool all = sysadmins.Any(a => a.Equals(@"BUILTIN\Administrators", StringComparison.OrdinalIgnoreCase));
+                    bool builtinAdmins = sysadmins.Any(a => a.Equals(@"BUILTIN\Administrators", StringComparison.OrdinalIgnoreCase));
                     r.Add("LOG-14", "Members of sysadmin",
-                        all || sysadmins.Count > 10 ? Light.Red : sysadmins.Count > 5 ? Light.Yellow : Light.Green, inst.Name,
+                        builtinAdmins || sysadmins.Count > 10 ? Light.Red : sysadmins.Count > 5 ? Light.Yellow : Light.Green, inst.Name,
                         $"{sysadmins.Count}: {Fmt.Join(sysadmins.Take(12))}", "≤ 5 named accounts / groups, no BUILTIN\\Administrators", null, "2.3", scope: "ABC");
                 }
 
@@ -226,12 +226,12 @@ public static class LoginChecks
                     var since = DateTime.Now.AddHours(-24);
                     var last24 = failed.Where(x => x.Date("LogDate") is { } d && d > since).ToList();
                     int lastHour = last24.Count(x => x.Date("LogDate") is { } d && d > DateTime.Now.AddHours(-1));
-                    int sa2 = last24.Count(x => (x.Str("Text") ?? "").Contains("'" + (sa?.Str("name") ?? "sa") + "'"));
+                    int saFailed = last24.Count(x => (x.Str("Text") ?? "").Contains("'" + (sa?.Str("name") ?? "sa") + "'"));
                     var topUsers = last24.Select(x => Regex.Match(x.Str("Text") ?? "", @"user '([^']*)'").Groups[1].Value)
                                          .Where(u => u.Length > 0).GroupBy(u => u).OrderByDescending(g => g.Count()).Take(5)
                                          .Select(g => $"{g.Key} ({g.Count()})");
                     r.Add("LOG-18", "Failed logins (last 24 h)",
-                          lastHour > 100 || sa2 > 20 ? Light.Red : lastHour < 10 && last24.Count <= 100 ? Light.Green : Light.Yellow,
+                          lastHour > 100 || saFailed > 20 ? Light.Red : lastHour < 10 && last24.Count <= 100 ? Light.Green : Light.Yellow,
                           inst.Name,
                           $"{last24.Count} in 24 h, {lastHour} in the last hour", "< 10 per hour",
                           last24.Count > 0 ? "Top: " + Fmt.Join(topUsers) : null, "2.4", scope: "ABC", missing: last24.Count < 100);

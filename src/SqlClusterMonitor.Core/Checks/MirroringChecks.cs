@@ -34,16 +34,16 @@ public static class MirroringChecks
                 null, "2.1", null, "ABC");
 
             // endpoint URL port must match the endpoint port
-            foreach (Row ag in f.All("replicas").SelectMany(x => x.Rows).Where(x =>
+            foreach (Row replica in f.All("replicas").SelectMany(x => x.Rows).Where(x =>
                          string.Equals(x.Str("replica_server_name"), i.Name, StringComparison.OrdinalIgnoreCase))
                          .GroupBy(x => x.Str("endpoint_url")).Select(g => g.First()))
             {
-                string? u = ag.Str("endpoint_url");
+                string? u = replica.Str("endpoint_url");
                 int port = Fmt.Port(u);
 
                 r.Add("MIR-03", "Endpoint URL port matches the endpoint",
                     port == (int)(e.Num("port") ?? -1) ? Light.Green : Light.Red,
-                    $"{i.Name} ({ag.Str("ag_name")})", u!, $"port {e.Num("port")}",
+                    $"{i.Name} ({replica.Str("ag_name")})", u!, $"port {e.Num("port")}",
                     port != (int)(e.Num("port") ?? -1) ? "Partners connect to a closed port." : null,
                     "2.1", null, "BC");
             }
