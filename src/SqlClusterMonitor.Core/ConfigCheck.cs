@@ -123,9 +123,9 @@ public static class ConfigCheck
                 Directory.CreateDirectory(AppConfig.ReportDir);
                 run.ReportFile = Path.Combine(AppConfig.ReportDir, $"config-check-{run.Id}.md");
                 await File.WriteAllTextAsync(run.ReportFile, Report.Markdown(run));
-                await File.WriteAllTextAsync(Path.Combine(ResultDir, $"config-{run.Id}.json"), Json.Serialize(run));
             }
-            catch (Exception ex) { run.ReportFile = null; run.Errors.Add($"Report not written: {ex.Message}"); await File.WriteAllTextAsync(Path.Combine(ResultDir, $"config-{run.Id}.json"), Json.Serialize(run)); }
+            catch (Exception ex) { run.ReportFile = null; run.Errors.Add($"Report not written: {ex.Message}"); }
+            await File.WriteAllTextAsync(Path.Combine(ResultDir, $"config-{run.Id}.json"), Json.Serialize(run));
             _last = run;
 
             Live.Emit("config-done", Summary(run));
